@@ -30,8 +30,8 @@ namespace Aldeto
 
             // ProcessDebugFlags returns 0 while being debugged. It is preset to 1 so that a failed
             // or partial query does not report a debugger, and only the low 4 bytes are written.
-            IntPtr inherit = 0x1;
-            if (Native.NtQueryInformationProcess(self, ProcessDebugFlags, ref inherit, sizeof(uint), IntPtr.Zero) == 0 && inherit == 0)
+            IntPtr inherit = (IntPtr)0x1;
+            if (Native.NtQueryInformationProcess(self, ProcessDebugFlags, ref inherit, sizeof(uint), IntPtr.Zero) == 0 && inherit == IntPtr.Zero)
                 return true;
 
             return false;

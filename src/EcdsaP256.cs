@@ -101,7 +101,7 @@ namespace Aldeto
             for (int i = 0; i < be.Length; i++) le[i] = be[be.Length - 1 - i];
             // The extra zero byte stops a high first byte from reading as a negative number.
             le[be.Length] = 0; // force positive
-            return new BigInteger(le, isUnsigned: false, isBigEndian: false);
+            return new BigInteger(le.ToArray());
         }
 
         public static bool Verify(byte[] spki, byte[] message, byte[] derSig)

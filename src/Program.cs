@@ -92,7 +92,11 @@ namespace Aldeto
             // follows the window scale.
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
+#if MONO
+            ApplyDesignScale(96); // Mono WinForms has no DeviceDpi
+#else
             ApplyDesignScale(DeviceDpi);
+#endif
             ShowInTaskbar = true;
             BackColor = Color.FromArgb(14, 14, 16);
             Text = IsDev ? "Aldeto Online — DEV" : "Aldeto Online";
@@ -284,7 +288,7 @@ namespace Aldeto
                 case WM_NCHITTEST:
                     // The screen coordinates are packed as signed 16-bit values; the short casts
                     // keep negative coordinates on monitors left of or above the primary one.
-                    var sp = new Point((short)(m.LParam & 0xFFFF), (short)((m.LParam >> 16) & 0xFFFF));
+                    var sp = new Point((short)((long)m.LParam & 0xFFFF), (short)(((long)m.LParam >> 16) & 0xFFFF));
                     var cp = PointToClient(sp);
                     // The top 42 client pixels drag the window, except the rightmost 60, which
                     // stay client so the page's own window buttons there receive clicks.
@@ -354,11 +358,13 @@ namespace Aldeto
             if (_web != null) _web.ZoomFactor = _designZoom;
         }
 
+#if !MONO // Mono WinForms has no DpiChangedEventArgs
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             ApplyDesignScale(e.DeviceDpiNew);
         }
+#endif
 
         void ExtractWebUI()
         {
@@ -407,6 +413,9 @@ namespace Aldeto
                     // Cleanup: stale handoff file from the previous run's self-update
                     string launcherFolder = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "";
                     try { File.Delete(System.IO.Path.Combine(launcherFolder, "DraneVex.exe.old")); } catch { }
+                    string lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Aldeto Online.lnk");
+                    if (!File.Exists(lnk))
+                        Log("PIPELINE: desktop shortcut created=" + Shortcut.Create(lnk, Environment.ProcessPath ?? "", launcherFolder, "Aldeto Online", Environment.ProcessPath ?? "", 0));
 
                     // 1. Launcher self-update.
                     foreach (string url in LoadUpdateUrls())

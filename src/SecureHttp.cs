@@ -40,7 +40,7 @@ internal static class SecureHttp
         // Content-Length is only a hint and may be absent; the streaming count below still
         // enforces the cap on the real byte total.
         if (resp.Content.Headers.ContentLength is { } len && len > maxBytes)
-            throw new IOException($"Response exceeds size limit ({len} > {maxBytes} bytes): {url}");
+            throw new DownloadLimitException($"Response exceeds size limit ({len} > {maxBytes} bytes): {url}");
         using var src = await resp.Content.ReadAsStreamAsync(ct);
         using var ms = new MemoryStream();
         var buf = new byte[64 * 1024];
@@ -52,7 +52,7 @@ internal static class SecureHttp
             // Checked before writing, so the buffer never holds more than maxBytes; a body of
             // exactly maxBytes is accepted.
             if (got > maxBytes)
-                throw new IOException($"Response exceeded size limit ({maxBytes} bytes): {url}");
+                throw new DownloadLimitException($"Response exceeded size limit ({maxBytes} bytes): {url}");
             ms.Write(buf, 0, n);
         }
         return ms.ToArray();
@@ -65,7 +65,7 @@ internal static class SecureHttp
         resp.EnsureSuccessStatusCode();
         // An over-size declared length is refused before any file is created at dest.
         if (resp.Content.Headers.ContentLength is { } len && len > maxBytes)
-            throw new IOException($"Download exceeds size limit ({len} > {maxBytes} bytes): {url}");
+            throw new DownloadLimitException($"Download exceeds size limit ({len} > {maxBytes} bytes): {url}");
         using var src = await resp.Content.ReadAsStreamAsync(ct);
         // File.Create truncates any existing file at dest, so an earlier partial download is
         // overwritten, not appended to.
@@ -81,10 +81,49 @@ internal static class SecureHttp
             // A failure here leaves a partial file at dest; the size check happens before the
             // chunk is written, so it never exceeds maxBytes.
             if (got > maxBytes)
-                throw new IOException($"Download exceeded size limit ({maxBytes} bytes): {url}");
+                throw new DownloadLimitException($"Download exceeded size limit ({maxBytes} bytes): {url}");
             await dst.WriteAsync(buf.AsMemory(0, n), ct);
             // Reports the running total, not the chunk size, after each write.
             onProgress(got);
+        }
+    }
+
+    // The one way file downloads go: waits while paused, lets Pause() sever the live attempt, cancels
+    // an attempt that makes no progress for StallTimeout, retries transient faults, and after a
+    // pause starts the file again (DownloadFile truncates dest). onProgress gets the bytes of the
+    // current attempt.
+    public static async Task DownloadResumableAsync(HttpClient http, string url, string dest, long maxBytes,
+        Action<long> onProgress, PauseGate? pause, CancellationToken ct)
+    {
+        for (int retries = 0; ; )
+        {
+            if (pause != null) await pause.WaitWhilePausedAsync(ct);
+            using var attempt = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var stall = new System.Threading.Timer(_ => attempt.Cancel(), null, StallTimeout, Timeout.InfiniteTimeSpan);
+            if (pause != null) pause.LiveCancel = attempt.Cancel;
+            try
+            {
+                await DownloadFile(http, url, dest, maxBytes, got =>
+                {
+                    stall.Change(StallTimeout, Timeout.InfiniteTimeSpan);
+                    onProgress(got);
+                }, attempt.Token);
+                return;
+            }
+            catch (Exception) when (!ct.IsCancellationRequested && pause?.IsPaused == true)
+            {
+                // Paused: not a fault; the loop waits for Resume() and starts the file again.
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested && retries < MaxTransientRetries
+                                       && (IsTransient(ex) || attempt.IsCancellationRequested))
+            {
+                retries++;
+                await Task.Delay(TimeSpan.FromMilliseconds(500 * retries), ct);
+            }
+            finally
+            {
+                if (pause != null) pause.LiveCancel = null;
+            }
         }
     }
 
