@@ -51,9 +51,9 @@ internal static class News
     }
 
     /// <summary>
-    /// Missing, null or non-string properties all read as an empty string, so callers test Length
-    /// instead of null.
+    /// Missing, null or non-string properties, and any property of a non-object (the bare array
+    /// form), all read as an empty string, so callers test Length instead of null.
     /// </summary>
     private static string GetStr(JsonElement el, string name) =>
-        el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : "";
+        el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : "";
 }
