@@ -101,7 +101,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void WindowMessages_OptionsRetryAndPauseReachTheLauncher()
+    public void WindowMessages_OptionsPauseRetryAndCloseReachTheLauncher()
     {
         using var server = new FeedServer();
         using var app = new Launcher(Config(server));
@@ -116,6 +116,8 @@ public class LauncherJobTests
         app.WaitFor("window.__ready()");
         Assert.Equal(2, server.HitsOf("manifest.bin"));
         Assert.Contains("DOWNLOAD: paused", app.DebugLog);
+        app.Send("{\"a\":\"close\"}");
+        Assert.Equal(0, app.WaitForExit());
     }
 
     [Fact]

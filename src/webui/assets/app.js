@@ -33,7 +33,7 @@
   window.__log = function (t, isError) {
     var log = $('log');
     log.appendChild(text('div', isError ? 'err' : '', t));
-    while (log.childNodes.length > 3) log.removeChild(log.firstChild);
+    while (log.childNodes.length > 2) log.removeChild(log.firstChild);
   };
   window.__progress = function (percent, t) {
     $('fill').style.width = Math.max(0, Math.min(100, percent)) + '%';
