@@ -44,6 +44,7 @@ namespace Aldeto
             // A DER SEQUENCE { INTEGER r, INTEGER s } becomes the r || s form net48 verifies.
             public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hashAlgorithm, DSASignatureFormat format)
             {
+                if (format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation) return ecdsa.VerifyData(data, signature, hashAlgorithm);
                 var rs = new byte[64];
                 int pos = 2;
                 if (signature.Length < 8 || signature[0] != 0x30 || signature[1] != signature.Length - 2) return false;
