@@ -62,7 +62,7 @@ namespace Microsoft.Web.WebView2.Core
             string line = javaScript.Replace("\r", "").Replace("\n", " ");
             Console.Out.WriteLine(line);
             Console.Out.Flush();
-            _owner.Show(line);
+            _owner.ShowScript(line);
             return Task.FromResult("null");
         }
 
@@ -87,11 +87,15 @@ namespace Microsoft.Web.WebView2.Core
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    public class WebView2 : Control
+    // The scripts run so far are its text.
+    public class WebView2 : TextBox
     {
-        readonly TextBox _text = new() { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical };
-
-        public WebView2() => Controls.Add(_text);
+        public WebView2()
+        {
+            Multiline = true;
+            ReadOnly = true;
+            ScrollBars = ScrollBars.Vertical;
+        }
 
         public double ZoomFactor { get; set; } = 1.0;
         public CoreWebView2 CoreWebView2 { get; private set; }
@@ -102,6 +106,6 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void Show(string line) => _text.AppendText(line + Environment.NewLine);
+        internal void ShowScript(string line) => AppendText(line + Environment.NewLine);
     }
 }
