@@ -906,7 +906,7 @@ namespace Aldeto
                     if (doc.RootElement.TryGetProperty("client", out var pc)) _selectedClient = pc.GetString() ?? _selectedClient;
                     StartLaunch(); return;
                 case "options":
-                    Ui("window.__dialog('Options','Aldeto Online v1.0.0\\nProtected client · Tibia 7.4\\n\\nClient path: " + Js(_clientDir) + "');");
+                    Ui("window.__dialog('Options'," + JsonStr("Aldeto Online v1.0.0\nProtected client · Tibia 7.4\n\nClient path: " + _clientDir) + ");");
                     break;
             }
         }

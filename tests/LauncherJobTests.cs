@@ -108,7 +108,11 @@ public class LauncherJobTests
         app.WaitFor("window.__ready()");
         app.WaitFor("window.__setClients");
         app.Send("{\"a\":\"options\"}");
-        Assert.Contains("Client path: " + Path.Combine(app.DataDir, "client"), app.WaitFor("window.__dialog('Options'"));
+        // The home folder holds an apostrophe: the text must still arrive as one JSON string argument.
+        var dialog = app.WaitFor("window.__dialog('Options',");
+        Assert.EndsWith(");", dialog);
+        var text = System.Text.Json.JsonSerializer.Deserialize<string>(dialog.Substring(26, dialog.Length - 28));
+        Assert.EndsWith("\n\nClient path: " + Path.Combine(app.DataDir, "client"), text);
         app.Send("{\"a\":\"pause\"}");
         app.Send("{\"a\":\"retry\"}");
         app.WaitFor("window.__log('Retrying - checking for updates')");

@@ -11,9 +11,9 @@ namespace Aldeto.Tests;
 
 static class Temp
 {
-    public static string Dir()
+    public static string Dir(string prefix = "dvtest-")
     {
-        var d = Path.Combine(Path.GetTempPath(), "dvtest-" + Guid.NewGuid().ToString("N"));
+        var d = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }
@@ -77,7 +77,7 @@ sealed class Launcher : IDisposable
     static readonly string AppDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48"));
 
-    public readonly string Dir = Temp.Dir(), Home = Temp.Dir();
+    public readonly string Dir = Temp.Dir(), Home = Temp.Dir("dvtest-o'brien-");
     readonly Process _process;
     readonly BlockingCollection<string> _lines = new();
     public readonly List<string> Seen = new();
