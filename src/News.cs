@@ -30,7 +30,7 @@ internal static class News
             if (root.ValueKind == JsonValueKind.Array) list = root;
             else if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("items", out list)
                      || list.ValueKind != JsonValueKind.Array)
-                return new Feed(root.ValueKind == JsonValueKind.Object ? GetStr(root, "version") : "", build, items);
+                return new Feed(root.ValueKind == JsonValueKind.Object ? GetStr(root, "version") : "", GetStr(root, "build"), items);
             version = GetStr(root, "version");
             build   = GetStr(root, "build");
             foreach (var it in list.EnumerateArray())

@@ -33,7 +33,7 @@ namespace Aldeto
         const uint WM_SETICON = 0x80;
         const int ICON_SMALL = 0, ICON_BIG = 1, GCLP_HICON = -14, GCLP_HICONSM = -34;
         // test mode: drive the pipeline + first launch without any UI interaction
-        readonly bool _autoPlay;
+        bool _autoPlay;
         const int DesignW = 630, DesignH = 351; // UI design size - the window frame AND the web view share this base
 
         [DllImport("user32.dll")] static extern bool ReleaseCapture();
@@ -546,7 +546,7 @@ namespace Aldeto
                     FetchNews();
                     Log("PIPELINE: news phase complete");
                     if (ready) Ui("window.__ready();");
-                    if (_autoPlay) { Log("PIPELINE: auto-play (test mode)"); StartLaunch(); }
+                    if (_autoPlay) { _autoPlay = false; Log("PIPELINE: auto-play (test mode)"); StartLaunch(); }
                     // Clients are pushed again because an update may have installed a build that
                     // was missing before.
                     PushClients();
@@ -752,6 +752,7 @@ namespace Aldeto
             if (_client == IntPtr.Zero)
             {
                 Log("LAUNCH: BLOCKED - client launch returned IntPtr.Zero");
+                if (_job != IntPtr.Zero) { Native.CloseHandle(_job); _job = IntPtr.Zero; }
                 Ui("window.__hide&&window.__hide();");
                 Ui("window.__dialog&&window.__dialog('Launch failed','The client could not be started.');");
                 return;
@@ -797,18 +798,19 @@ namespace Aldeto
             // The first close during a download only cancels it. The close is posted again so the
             // form closes after this handler returns, and the second pass sees
             // IsCancellationRequested and closes for real.
-            if (_updateLive && _updateCts != null && !_updateCts.IsCancellationRequested)
+            var cts = _updateCts;
+            if (_updateLive && cts != null && !cts.IsCancellationRequested)
             {
                 Log("CLOSE: update live (" + (Visible ? "visible" : "hidden") + ") - cancelling update, closing");
                 // _updateLive is cleared here so the UI stops treating the download as live before
                 // the updater thread notices the cancel.
                 _updateLive = false;
-                _updateCts.Cancel();
+                try { cts.Cancel(); } catch (ObjectDisposedException) { }
                 e.Cancel = true;
                 BeginInvoke(new Action(Close));
                 return;
             }
-            if (_updateLive && _updateCts != null) _updateCts.Cancel();
+            if (_updateLive && cts != null) try { cts.Cancel(); } catch (ObjectDisposedException) { }
             try { _tray.Visible = false; } catch { }
             _tray.Dispose();
         }
@@ -837,10 +839,10 @@ namespace Aldeto
         }
 
         /// <summary>
-        /// Only backslash, double quote and newline are escaped, so values must not contain
-        /// carriage returns or other control characters.
+        /// Backslash, double quote, newline and carriage return are escaped; other control
+        /// characters are left as they are.
         /// </summary>
-        static string Js(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n");
+        static string Js(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r");
         static string JsonStr(string s) => "\"" + Js(s) + "\"";
 
         void Exec(string js)

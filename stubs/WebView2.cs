@@ -59,7 +59,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
-            string line = javaScript.Replace("\r", "").Replace("\n", " ");
+            string line = javaScript.Replace("\n", " ");
             Console.Out.WriteLine(line);
             Console.Out.Flush();
             _owner.ShowScript(line);

@@ -37,10 +37,10 @@ public class LauncherJobTests
     {
         using var server = new FeedServer();
         server.Files["news.json"] = System.Text.Encoding.UTF8.GetBytes(
-            "{\"version\":\"1.4\",\"build\":\"b77\",\"items\":[{\"category\":\"Event\",\"title\":\"Double \\\"XP\\\"\",\"body\":\"All\\nweekend\",\"url\":\"https://game.example/xp\"}]}");
+            "{\"version\":\"1.4\",\"build\":\"b77\",\"items\":[{\"category\":\"Event\",\"title\":\"Double \\\"XP\\\"\",\"body\":\"All\\r\\nweekend\",\"url\":\"https://game.example/xp\"}]}");
         using var app = new Launcher(Config(server));
         var news = app.WaitFor("window.__news(");
-        Assert.Equal("window.__news([{\"title\":\"Double \\\"XP\\\"\",\"cat\":\"Event\",\"body\":\"All\\nweekend\",\"url\":\"https://game.example/xp\"}]);", news);
+        Assert.Equal("window.__news([{\"title\":\"Double \\\"XP\\\"\",\"cat\":\"Event\",\"body\":\"All\\r\\nweekend\",\"url\":\"https://game.example/xp\"}]);", news);
         Assert.StartsWith("window.__build(\"1.4\",\"b77\",", app.WaitFor("window.__build("));
     }
 
