@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -82,10 +83,10 @@ namespace Aldeto
             // If the chosen id is not in the list, or its executable is missing, the first
             // installed client is picked. If none is installed, FirstOrDefault yields a default
             // tuple whose id is null, so it falls back to the first entry.
-            if (!System.Linq.Enumerable.Any(_clients, c => c.id == _selectedClient) ||
-                !File.Exists(System.Linq.Enumerable.First(_clients, c => c.id == _selectedClient).path))
-                _selectedClient = System.Linq.Enumerable.FirstOrDefault(_clients, c => File.Exists(c.path)).id ??
-                                  System.Linq.Enumerable.First(_clients).id;
+            if (!_clients.Any(c => c.id == _selectedClient) ||
+                !File.Exists(_clients.First(c => c.id == _selectedClient).path))
+                _selectedClient = _clients.FirstOrDefault(c => File.Exists(c.path)).id ??
+                                  _clients.First().id;
 
             // Design-size frameless shell: the window frame and the whole web UI share one 630x351
             // coordinate system. The WebView is docked to fill the client area and its ZoomFactor
@@ -243,7 +244,7 @@ namespace Aldeto
 
         // Init-busy retry: while the shared user data folder is still busy (ERROR_BUSY / E_ABORT),
         // retry with a fresh control, up to 10 attempts.
-        async System.Threading.Tasks.Task InitWebViewWithRetry(string runtimeFolder)
+        async Task InitWebViewWithRetry(string runtimeFolder)
         {
             int attempt = 1;
             while (true)
@@ -254,7 +255,7 @@ namespace Aldeto
                     await _web.EnsureCoreWebView2Async(env);
                     return;
                 }
-                catch (System.Runtime.InteropServices.COMException ce)
+                catch (COMException ce)
                     when (attempt < 10 && (ce.HResult == unchecked((int)0x800700AA) || ce.HResult == unchecked((int)0x80004004)))
                 {
                     Log("webview busy (attempt " + attempt + ", 0x" + ce.HResult.ToString("X8") + ") - retrying");
@@ -266,7 +267,7 @@ namespace Aldeto
                     _web.Dispose();
                     _web = replacement;
                     Controls.Add(_web);
-                    await System.Threading.Tasks.Task.Delay(1500);
+                    await Task.Delay(1500);
                 }
                 attempt++;
             }
@@ -311,7 +312,7 @@ namespace Aldeto
                 if (!Directory.Exists(core)) continue;
                 // This searches every version folder and takes the first file found. Null makes
                 // WebView2 use the installed Evergreen runtime.
-                var exe = System.Linq.Enumerable.FirstOrDefault(Directory.GetFiles(core, "msedgewebview2.exe", SearchOption.AllDirectories));
+                var exe = Directory.GetFiles(core, "msedgewebview2.exe", SearchOption.AllDirectories).FirstOrDefault();
                 if (exe != null) return Path.GetDirectoryName(exe);
             }
             return null;
@@ -401,7 +402,7 @@ namespace Aldeto
             if (_pipelineLive) return;
             _pipelineLive = true;
             _repairTried = false; // each pipeline run may attempt one re-fetch repair
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 try
                 {
@@ -411,8 +412,8 @@ namespace Aldeto
                     Log("PIPELINE: starting update check (urls=" + LoadUpdateUrls().Count + ")");
 
                     // Cleanup: stale handoff file from the previous run's self-update
-                    string launcherFolder = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "";
-                    try { File.Delete(System.IO.Path.Combine(launcherFolder, "DraneVex.exe.old")); } catch { }
+                    string launcherFolder = Path.GetDirectoryName(Environment.ProcessPath) ?? "";
+                    try { File.Delete(Path.Combine(launcherFolder, "DraneVex.exe.old")); } catch { }
                     string lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Aldeto Online.lnk");
                     if (!File.Exists(lnk))
                         Log("PIPELINE: desktop shortcut created=" + Shortcut.Create(lnk, Environment.ProcessPath ?? "", launcherFolder, "Aldeto Online", Environment.ProcessPath ?? "", 0));
@@ -435,7 +436,7 @@ namespace Aldeto
                     _updateLive = true;
                     // The token lets OnFormClosing cancel a running download. _updateLive is set
                     // first, so the close handler only sees a token that exists.
-                    _updateCts = new System.Threading.CancellationTokenSource();
+                    _updateCts = new CancellationTokenSource();
                     Ui("window.__dl(true);");
                     try
                     {
@@ -493,14 +494,14 @@ namespace Aldeto
                     _integrityOk = integrity.Ok;
                     bool selfOk = true;
                     {
-                        string lf = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "";
+                        string lf = Path.GetDirectoryName(Environment.ProcessPath) ?? "";
                         var self = Integrity.VerifyLauncherSelf(lf, Path.Combine(lf, "manifest-l.bin"), Path.Combine(lf, "manifest-l.sig"));
                         Log("PIPELINE: launcher self-check " + (self.Ok ? "verified" : "FAILED: " + self.Message.Replace('\n', ' ')));
                         // A launcher self-check failure overrides the client result, so the
                         // message shown is the launcher's.
                         if (!self.Ok) { integrity = self; _integrityOk = false; selfOk = false; }
                     }
-                    FileWatchdog.Initialize(System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "", _clientDir, _manifest, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "", "manifest-l.bin"));
+                    FileWatchdog.Initialize(Path.GetDirectoryName(Environment.ProcessPath) ?? "", _clientDir, _manifest, Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? "", "manifest-l.bin"));
                     Ui("window.__progress(88,'Scanning for disallowed software');");
                     Ui("window.__log('Scanning loaded modules');");
                     var hits = AntiBot.Scan();
@@ -588,7 +589,7 @@ namespace Aldeto
             Log("REPAIR: purged " + deleted + " corrupt file(s) - re-syncing from the feed");
             bool synced = false;
             string lastUpdateMsg = "";
-            _updateLive = true; _updateCts = new System.Threading.CancellationTokenSource();
+            _updateLive = true; _updateCts = new CancellationTokenSource();
             Ui("window.__dl(true);");
             try
             {
@@ -672,13 +673,13 @@ namespace Aldeto
             if (_busy) return;
             Log("LAUNCH: StartLaunch called, _busy=" + _busy);
             _busy = true;
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 try
                 {
                     // An unknown _selectedClient yields the default tuple, so dev is false and the
                     // full integrity check runs.
-                    bool dev = System.Linq.Enumerable.FirstOrDefault(_clients, c => c.id == _selectedClient).dev;
+                    bool dev = _clients.FirstOrDefault(c => c.id == _selectedClient).dev;
                     Log("LAUNCH: starting security verification for play (client=" + _selectedClient + " dev=" + dev + ")");
                     Ui("window.__phase('Verifying security');");
                     Ui("window.__log('Anti-debug check');");
@@ -701,10 +702,10 @@ namespace Aldeto
                     if (!integrity.Ok) { Fail(integrity.Message); return; }
                     }
                     // Never launch if the launcher itself fails its own integrity check.
-                    string lf = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "";
-                    var self = Integrity.VerifyLauncherSelf(lf, System.IO.Path.Combine(lf, "manifest-l.bin"), System.IO.Path.Combine(lf, "manifest-l.sig"));
+                    string lf = Path.GetDirectoryName(Environment.ProcessPath) ?? "";
+                    var self = Integrity.VerifyLauncherSelf(lf, Path.Combine(lf, "manifest-l.bin"), Path.Combine(lf, "manifest-l.sig"));
                     if (!self.Ok) { Log("LAUNCH: self-check FAILED: " + self.Message.Replace('\n', ' ')); Fail(self.Message); return; }
-                    FileWatchdog.Initialize(System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "", _clientDir, _manifest, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? "", "manifest-l.bin"));
+                    FileWatchdog.Initialize(Path.GetDirectoryName(Environment.ProcessPath) ?? "", _clientDir, _manifest, Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? "", "manifest-l.bin"));
                     Ui("window.__log('Scanning loaded modules');");
                     var hits = AntiBot.Scan();
                     Ui("window.__progress(85,'Scanning for disallowed software');");
@@ -728,7 +729,7 @@ namespace Aldeto
         void Launch()
         {
             Log("LAUNCH: Launch() called");
-            var sel = System.Linq.Enumerable.FirstOrDefault(_clients, c => c.id == _selectedClient);
+            var sel = _clients.FirstOrDefault(c => c.id == _selectedClient);
             string target = sel.path;
             Log("LAUNCH: selected client id=" + _selectedClient + " path=" + target + " exists=" + File.Exists(target));
             // A build that disappeared after selection is reported in a dialog, not as a launch
@@ -760,7 +761,7 @@ namespace Aldeto
             Log("LAUNCH: client launched successfully, hiding launcher UI");
             Ui("window.__hide&&window.__hide();");
             BeginInvoke(new Action(() => { _tray.Visible = false; Hide(); }));
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 int wd = 0;
                 // WaitForSingleObject returns 0 when the process has exited; each 4 s timeout runs
