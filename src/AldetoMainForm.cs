@@ -178,10 +178,10 @@ namespace Aldeto
                     if (lines.Length > 7 && lines[7].Trim().Length > 0) _whatsappCommunity2Url = lines[7].Trim();
                 }
                 // news.url (optional): news-feed URL override
-                string nf = Path.Combine(_baseDir, "news.url");
+                string newsFile = Path.Combine(_baseDir, "news.url");
                 // An override is used only if it is https, or http to a loopback host; anything
                 // else leaves the default feed.
-                if (File.Exists(nf)) { string u2 = File.ReadAllText(nf).Trim(); if (IsSecureUrl(u2)) _newsUrl = u2; }
+                if (File.Exists(newsFile)) { string url = File.ReadAllText(newsFile).Trim(); if (IsSecureUrl(url)) _newsUrl = url; }
             } catch { }
         }
 
@@ -576,10 +576,10 @@ namespace Aldeto
             // The mismatching files are listed again here, not taken from the message, because the
             // message names at most one file. A null list means no files are deleted, but the
             // re-sync still runs.
-            var bad2 = Integrity.ListMismatchingFiles(_clientDir, _manifest, _sig);
+            var mismatching = Integrity.ListMismatchingFiles(_clientDir, _manifest, _sig);
             int deleted = 0;
-            if (bad2 != null)
-                foreach (string rel in bad2)
+            if (mismatching != null)
+                foreach (string rel in mismatching)
                 {
                     // The count includes only successful deletes; a locked file stays in place,
                     // and the later re-verify reports it.

@@ -305,8 +305,8 @@ namespace Aldeto
                     string? sig = Match(name);
                     if (sig != null) return $"{sig} (module)";
                     // Rifbot uses Lua - flag it the moment its runtime loads.
-                    foreach (string hook in RifbotModuleHints)
-                        if (name == hook) return $"Rifbot (runtime {hook})";
+                    foreach (string hint in RifbotModuleHints)
+                        if (name == hint) return $"Rifbot (runtime {hint})";
                 } while (Native.Module32NextW(snap, ref me));
             }
             finally

@@ -37,7 +37,7 @@ internal static class Integrity
     /// </summary>
     public static Result Verify(string clientDir, string manifestPath, string sigPath)
     {
-        // (a) Nada de loose no cliente: o unico caminho e o data.zip criptografado.
+        // Nada de loose no cliente: o unico caminho e o data.zip criptografado.
         foreach (var name in ForbiddenLoose)
         {
             var p = Path.Combine(clientDir, name);

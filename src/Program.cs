@@ -10,8 +10,6 @@ namespace Aldeto
 {
     internal static class Program
     {
-        const uint MB_ICONWARNING = 0x30;
-
         [STAThread]
         static int Main(string[] args)
         {
